@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using ManicTimeCustomActions;
+using Microsoft.Deployment.WindowsInstaller;
+using Xunit;
+
+namespace ManicTimeCustomActions.Tests
+{
+	public class CustomActionsTests
+	{
+		static String NewFolder()
+		{
+			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+		}
+
+		[Fact]
+		public void SetPropertiesFromIniFileSetsEachSetting()
+		{
+			var folder = NewFolder();
+			File.WriteAllLines(Path.Combine(folder, "ManicTimeSetup.ini"), new[] { "INSTALLDIR=/opt/x", "DATADIR=/tmp/d" });
+			var session = new Session();
+			session["OriginalDatabase"] = Path.Combine(folder, "ManicTime.msi");
+			Assert.Equal(ActionResult.Success, CustomActions.SetPropertiesFromIniFile(session));
+			Assert.Equal("/opt/x", session["INSTALLDIR"]);
+			Assert.Equal("/tmp/d", session["DATADIR"]);
+		}
+	}
+}
