@@ -24,5 +24,16 @@ namespace ManicTimeCustomActions.Tests
 			Assert.Equal("/opt/x", session["INSTALLDIR"]);
 			Assert.Equal("/tmp/d", session["DATADIR"]);
 		}
+
+		[Fact]
+		public void ResolveInstallDirVariablesExpandsEachVariable()
+		{
+			Environment.SetEnvironmentVariable("MANICTIME_TEST_ROOT", "/srv");
+			var session = new Session();
+			session["INSTALLDIR"] = "%ManicTime_Test_Root%|[LocalApplicationData]|[UsernameAndDomain]";
+			CustomActions.ResolveInstallDirVariables(session);
+			var localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+			Assert.Equal("/srv|" + localApplicationData + "|" + Environment.UserName, session["INSTALLDIR"]);
+		}
 	}
 }

@@ -278,9 +278,9 @@ namespace ManicTimeCustomActions
 		static String GetUserAndDomain()
 		{
 			var userParts = WindowsIdentity.GetCurrent().Name.Split('\\');
-			return userParts.Length > 1 &&
+			return userParts.Length == 1 ||
 			       string.Compare(userParts[0], Environment.MachineName, StringComparison.InvariantCultureIgnoreCase) == 0
-			       	? userParts[1]
+			       	? userParts.Last()
 			       	: string.Format("{0}.{1}", userParts[1], userParts[0]);
 		}
 
