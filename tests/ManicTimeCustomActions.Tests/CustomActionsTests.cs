@@ -21,14 +21,20 @@ namespace ManicTimeCustomActions.Tests
 			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 		}
 
-		[Fact]
-		public void SetPropertiesFromIniFileSetsEachSetting()
+		static Session SetPropertiesFromIniFile(params String[] lines)
 		{
 			var folder = NewFolder();
-			File.WriteAllLines(Path.Combine(folder, "ManicTimeSetup.ini"), new[] { "INSTALLDIR=/opt/x", "DATADIR=/tmp/d" });
+			File.WriteAllLines(Path.Combine(folder, "ManicTimeSetup.ini"), lines);
 			var session = new Session();
 			session["OriginalDatabase"] = Path.Combine(folder, "ManicTime.msi");
 			Assert.Equal(ActionResult.Success, CustomActions.SetPropertiesFromIniFile(session));
+			return session;
+		}
+
+		[Fact]
+		public void SetPropertiesFromIniFileSetsEachSetting()
+		{
+			var session = SetPropertiesFromIniFile("INSTALLDIR=/opt/x", "DATADIR=/tmp/d");
 			Assert.Equal("/opt/x", session["INSTALLDIR"]);
 			Assert.Equal("/tmp/d", session["DATADIR"]);
 		}
@@ -65,11 +71,7 @@ namespace ManicTimeCustomActions.Tests
 		[Fact]
 		public void SetPropertiesFromIniFileIgnoresLinesWithoutNameAndTrims()
 		{
-			var folder = NewFolder();
-			File.WriteAllLines(Path.Combine(folder, "ManicTimeSetup.ini"), new[] { "NoValue", "=x", " A = b " });
-			var session = new Session();
-			session["OriginalDatabase"] = Path.Combine(folder, "ManicTime.msi");
-			CustomActions.SetPropertiesFromIniFile(session);
+			var session = SetPropertiesFromIniFile("NoValue", "=x", " A = b ");
 			Assert.Equal("", session[""]);
 			Assert.Equal("b", session["A"]);
 		}
